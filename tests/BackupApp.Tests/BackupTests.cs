@@ -14,7 +14,12 @@ public sealed class BackupTests : IDisposable
 
     private string BackupRoot => Path.Combine(_root, "backup");
 
-    private string Source => Directory.CreateDirectory(Path.Combine(_root, "source")).FullName;
+    private string Source => Path.Combine(_root, "source");
+
+    public BackupTests()
+    {
+        Directory.CreateDirectory(Source);
+    }
 
     public void Dispose()
     {
