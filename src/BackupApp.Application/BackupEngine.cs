@@ -1,6 +1,4 @@
 using BackupApp.Domain;
-using System;
-using System.IO;
 
 namespace BackupApp.Application;
 
@@ -35,45 +33,31 @@ public sealed class BackupEngine : IBackupEngine
         await _metadataRepository.InitializeAsync(cancellationToken);
         // Local time to the minute names the run folder, so two runs in the same minute share one
         // folder.
-        string timestamp = System.DateTime.Now.ToString("yyyy-MM-dd_HHmm");
+        string timestamp = DateTime.Now.ToString("yyyy-MM-dd_HHmm");
         string runBackupRoot = Path.Combine(configuration.BackupRoot, timestamp);
         List<FileSnapshot> changedFiles = new List<FileSnapshot>();
         int scannedFiles = 0;
-        System.Collections.Generic.IAsyncEnumerator<FileSnapshot> enumerator = _fileScanner.ScanAsync(configuration.SourceFolders, cancellationToken).GetAsyncEnumerator();
-        try
+        await foreach (FileSnapshot snapshot in _fileScanner.ScanAsync(configuration.SourceFolders, cancellationToken))
         {
-            BackupVersion? bestMatch;
-            while (await enumerator.MoveNextAsync())
+            scannedFiles++;
+            bool shouldBackup = true;
+            if (configuration.IsIncremental)
             {
-                FileSnapshot snapshot = enumerator.Current;
-                scannedFiles++;
-                bool shouldBackup = true;
-                if (configuration.IsIncremental)
+                BackupVersion? latestVersion = await _metadataRepository.GetLatestVersionAsync(snapshot.FullPath, cancellationToken);
+                // A file is skipped only if its last version has the same size and was taken
+                // at or after its last write.
+                if (latestVersion != null && latestVersion.Size == snapshot.Size && latestVersion.BackupUtc >= snapshot.LastWriteUtc)
                 {
-                    bestMatch = await _metadataRepository.GetLatestVersionAsync(snapshot.FullPath, cancellationToken);
-                    // A file is skipped only if its last version has the same size and was taken
-                    // at or after its last write.
-                    if (bestMatch != null && bestMatch.Size == snapshot.Size && bestMatch.BackupUtc >= snapshot.LastWriteUtc)
-                    {
-                        shouldBackup = false;
-                    }
-                }
-                if (shouldBackup)
-                {
-                    changedFiles.Add(snapshot);
+                    shouldBackup = false;
                 }
             }
-        }
-        finally
-        {
-            if (enumerator != null)
+            if (shouldBackup)
             {
-                await enumerator.DisposeAsync();
+                changedFiles.Add(snapshot);
             }
         }
-        string reason = default(string);
         // Checked on the whole change set before any copy.
-        if (_anomalyDetector.IsSuspicious(changedFiles, out reason))
+        if (_anomalyDetector.IsSuspicious(changedFiles, out string reason))
         {
             await _auditLogger.InfoAsync("Backup paused due to anomaly detection: " + reason, cancellationToken);
             return new BackupResult(scannedFiles, 0, started, DateTime.UtcNow, true, reason);
@@ -85,32 +69,22 @@ public sealed class BackupEngine : IBackupEngine
             MaxDegreeOfParallelism = 4,
             CancellationToken = cancellationToken
         };
-        await Parallel.ForEachAsync(changedFiles, options, async delegate(FileSnapshot snapshot, CancellationToken ct)
+        await Parallel.ForEachAsync(changedFiles, options, async (FileSnapshot snapshot, CancellationToken ct) =>
         {
             try
             {
                 // ReadWrite sharing lets files still open for writing elsewhere be read.
-                FileStream sourceStream = new FileStream(snapshot.FullPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
-                try
+                await using FileStream sourceStream = new FileStream(snapshot.FullPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+                string storagePath = await _storageManager.StoreFileAsync(runBackupRoot, snapshot, sourceStream, ct);
+                // Recorded only after the store succeeds, so a failed store leaves no version
+                // record.
+                await _metadataRepository.AddVersionAsync(snapshot, storagePath, DateTime.UtcNow, ct);
+                // Up to four bodies run at once, hence the atomic increment.
+                int completed = Interlocked.Increment(ref backedUp);
+                if (totalToBackup > 0)
                 {
-                    string storagePath = await _storageManager.StoreFileAsync(runBackupRoot, snapshot, sourceStream, ct);
-                    // Recorded only after the store succeeds, so a failed store leaves no version
-                    // record.
-                    await _metadataRepository.AddVersionAsync(snapshot, storagePath, DateTime.UtcNow, ct);
-                    // Up to four bodies run at once, hence the atomic increment.
-                    int completed = Interlocked.Increment(ref backedUp);
-                    if (totalToBackup > 0)
-                    {
-                        // Example: 3 of 8 done reports 37.5.
-                        progress?.Report((double)completed / (double)totalToBackup * 100.0);
-                    }
-                }
-                finally
-                {
-                    if (sourceStream != null)
-                    {
-                        await sourceStream.DisposeAsync();
-                    }
+                    // Example: 3 of 8 done reports 37.5.
+                    progress?.Report((double)completed / totalToBackup * 100.0);
                 }
             }
             catch (Exception ex)
@@ -135,9 +109,9 @@ public sealed class BackupEngine : IBackupEngine
                     // its record.
                     await _metadataRepository.DeleteVersionAsync((int)oldVersion.Id, cancellationToken);
                 }
-                catch (Exception ex2)
+                catch (Exception ex)
                 {
-                    await _auditLogger.ErrorAsync("Failed to delete old version: " + oldVersion.StoragePath, ex2, cancellationToken);
+                    await _auditLogger.ErrorAsync("Failed to delete old version: " + oldVersion.StoragePath, ex, cancellationToken);
                 }
             }
         }
